@@ -1,0 +1,7 @@
+namespace Aldario.Com
+{
+    /// <summary>
+    /// Placeholder type for the namespace documentation.
+    /// </summary>
+    internal class NamespaceDoc { }
+}
