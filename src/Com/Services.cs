@@ -48,6 +48,18 @@ namespace Aldario.Com
             public const int errServiceParam = -110;
             public const int errException = -200;
         }
+
+        /// <summary>
+        /// Codes of Din66019II. The three conflict codes stay negative, so OnResponseReceived
+        /// takes such a frame as not being the reply and keeps the request pending.
+        /// </summary>
+        internal const int ERR_NONE = ResultCode.errNoErr;
+        internal const int ERR_REFERENCE_CONFLICT = ResultCode.errInvalidInvokeId;
+        internal const int ERR_SERVICE_CONFLICT = ResultCode.errInvalidProtocol;
+        internal const int ERR_BCC = ResultCode.errInvalidBCC;
+        internal const int ERR_UNKNOWN_SERV = ResultCode.errInvalidServiceEnc;
+        internal const int ERR_MEM = ResultCode.errServiceParam;
+        internal const int ERR_GENERIC = ResultCode.errException;
         #endregion
 
         #region inner structures
