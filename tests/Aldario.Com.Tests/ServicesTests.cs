@@ -52,6 +52,13 @@ namespace Aldario.Com.Tests
         readonly Services services = ObleRexSingleton.ObleRex;
         readonly Results results = new Results();
 
+        static ServicesTests()
+        {
+            // The tests wait on pool threads, and Services' timer keeps one busy: without spare
+            // threads the line's receive callbacks wait for the pool to grow, past the timeout.
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
         int Open(int timeout = 1000)
         {
             return services.OpenChannel("127.0.0.1", (ushort)drive.Port, timeout, results);
