@@ -1,6 +1,7 @@
 // The library's start: writes VALUE to the parameter ADDRESS of drive NODE, reads it back and
 // prints one line per result.
 //   ReadWrite udp HOST PORT NODE ADDRESS VALUE
+//   ReadWrite serial COM NODE ADDRESS VALUE      (COMn at 9600 baud)
 using System;
 using System.Threading;
 using Aldario.Com;
@@ -37,15 +38,26 @@ namespace ReadWrite
         {
             Program program = new Program();
             Services services = ObleRexSingleton.ObleRex;
-            int channel = services.OpenChannel(args[1], ushort.Parse(args[2]), 1000, program);
+            int channel;
+            int arg;
+            if (args[0] == "serial")
+            {
+                channel = services.OpenChannel(int.Parse(args[1]), 9600, 1000, program);
+                arg = 2;
+            }
+            else
+            {
+                channel = services.OpenChannel(args[1], ushort.Parse(args[2]), 1000, program);
+                arg = 3;
+            }
             if (channel < 0)
             {
                 Console.WriteLine("channel did not open");
                 return 1;
             }
-            int node = int.Parse(args[3]);
-            short address = short.Parse(args[4]);
-            int value = int.Parse(args[5]);
+            int node = int.Parse(args[arg]);
+            short address = short.Parse(args[arg + 1]);
+            int value = int.Parse(args[arg + 2]);
 
             program.Request(() => services.ValueWriteRequest(channel, node, address, value, (byte)0, 1));
             program.Request(() => services.ValueReadRequest(channel, node, address, (byte)0, 2));
