@@ -46,7 +46,7 @@ namespace Aldario.Com.Tests
     /// Each test has its own stand-in drive, node 1, on a free loopback port, and goes through the
     /// application's one Services.
     /// </summary>
-    public class ServicesTests : IDisposable
+    public partial class ServicesTests : IDisposable
     {
         readonly Drive drive = new Drive(0, 1);
         readonly Services services = ObleRexSingleton.ObleRex;
