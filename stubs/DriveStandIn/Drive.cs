@@ -234,7 +234,6 @@ namespace DriveStandIn
 
             if (write)
             {
-                int[] data;
                 switch (service)
                 {
                     case -1:
@@ -263,19 +262,17 @@ namespace DriveStandIn
                     case 51:
                     case 52:
                         // Sent like writes, answered with their data and the status digit.
-                        data = Take(take, ProcessFields[service - 32]);
-                        Put(reply, data, ProcessFields[service - 32]);
+                        Put(reply, Take(take, ProcessFields[service - 32]), ProcessFields[service - 32]);
                         break;
                     case 50:
                     case 53:
                         // The reply holds all but the third 16-bit word.
-                        data = Take(take, new[] { 8, 4, 4, 4, 8 });
+                        int[] data = Take(take, new[] { 8, 4, 4, 4, 8 });
                         Put(reply, new[] { data[0], data[1], data[2], data[4] }, new[] { 8, 4, 4, 8 });
                         break;
                     default:
                         return Error(write, service, iid, ErrServiceUnavailable);
                 }
-                ProcessData[service] = data;
                 reply.Add(Digit(Status));
             }
             else
