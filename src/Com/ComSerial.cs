@@ -182,12 +182,12 @@ namespace Aldario.Com
 					try
 					{
 						ComPort.Open();
-						StartReceiving();
 						// Suppressing the stream finalizer here is paired with
 						// ReRegisterForFinalize in ThreadClose.
 						GC.SuppressFinalize(ComPort.BaseStream);
 						_receiveBuffer.Clear();
 						isOpen = true;
+						StartReceiving();
 						return isOpen;
 					}
 					catch (UnauthorizedAccessException)
@@ -204,22 +204,22 @@ namespace Aldario.Com
 		}
 
 		// Port im Hintergrund schliessen
-		private void ThreadClose()
+		private void ThreadClose(SerialPort port)
 		{
 			try
 			{
-				if (!ComPort.IsOpen)
+				if (!port.IsOpen)
 					return;
 				try
 				{
-					GC.ReRegisterForFinalize(ComPort.BaseStream);
+					GC.ReRegisterForFinalize(port.BaseStream);
 				}
 				catch (Exception)
 				{
 				}
-				ComPort.DiscardInBuffer();
-				ComPort.DiscardOutBuffer();
-				ComPort.Close();
+				port.DiscardInBuffer();
+				port.DiscardOutBuffer();
+				port.Close();
 			}
 			catch (System.IO.IOException)
 			{
@@ -231,7 +231,7 @@ namespace Aldario.Com
 			{
 				try
 				{
-					ComPort.Dispose();
+					port.Dispose();
 				}
 				catch (Exception)
 				{
@@ -294,6 +294,7 @@ namespace Aldario.Com
 				}
 				catch (Exception)
 				{
+					Close();
 				}
 			};
 			kickoffRead();
@@ -328,9 +329,10 @@ namespace Aldario.Com
 			// The flag is cleared before the background close so that the read callback stops
 			// restarting.
 			isOpen = false;
+			SerialPort port = ComPort;
 			try
 			{
-				System.Threading.ThreadPool.QueueUserWorkItem(dummy => { ThreadClose(); });
+				System.Threading.ThreadPool.QueueUserWorkItem(dummy => { ThreadClose(port); });
 			}
 			catch (Exception)
 			{

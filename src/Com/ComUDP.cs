@@ -222,11 +222,7 @@ namespace Aldario.Com
             try
             {
                 ip = IPAddress.Parse(pServer);
-                if (pServer.EndsWith(".255"))
-                {
-                    ipNodeReplace = true;
-                    pServer = pServer.Substring(0, pServer.Length - 3);
-                }
+                ipNodeReplace = pServer.EndsWith(".255");
             }
             catch
             {
@@ -239,7 +235,7 @@ namespace Aldario.Com
                 if (ip == null)
                 {
                     IPHostEntry hostInfo = Dns.GetHostEntry(pServer);
-                    ip = hostInfo.AddressList[0];
+                    ip = Array.Find(hostInfo.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
                 }
                 sck = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 remoteEP = new IPEndPoint(IPAddress.Any, 0);
@@ -344,7 +340,7 @@ namespace Aldario.Com
 
                 if(ipNodeReplace && pPendRsp != null)
                 {
-                    remoteEP.Address = IPAddress.Parse(pServer + pPendRsp.node.ToString());
+                    remoteEP.Address = IPAddress.Parse(pServer.Substring(0, pServer.Length - 3) + pPendRsp.node.ToString());
                 }
 
                 pSentCnt++;

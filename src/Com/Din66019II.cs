@@ -32,10 +32,13 @@ namespace Aldario.Com {
 		{
 			// The IID cycles 1..15 and skips 0, so a fresh object starts at 1 and 15 wraps to 1.
 			// It fits the single hex digit that IToA writes.
-			iid++;
-			if (iid > 0x0f)
-				iid = 0x01;
-			return (iid);
+			lock (this)
+			{
+				iid++;
+				if (iid > 0x0f)
+					iid = 0x01;
+				return (iid);
+			}
 		}
 
 		/// <summary>
@@ -368,9 +371,10 @@ namespace Aldario.Com {
 			else
 			{
 				// Replies are nibble+NAK (generic error, service -1), IID+ACK (success), or
-				// IID+code+NAK (error tied to an IID). Anything else counts as a checksum error.
+				// IID+code+NAK (error tied to an IID). A reply still too short for these asks for
+				// more bytes (-101); anything else counts as a checksum error.
 				if (len <= 1)
-					return (Services.ERR_BCC);
+					return (-101);
 				if (buf[1] == NAK)
 				{
 					if (service != -1)
@@ -398,7 +402,7 @@ namespace Aldario.Com {
 				else
 				{
 					if (len < 3)
-						return (Services.ERR_BCC);
+						return (-101);
 					if (buf[2] == NAK)
 					{
 						if (service == -1)
@@ -650,10 +654,10 @@ namespace Aldario.Com {
 				if (service >= 0)
 				{
 					buf[Start++] = (byte)(service + 'G');
-					buf[Start++] = IToA(GetNextIid());
 					// The reference must be kept so CheckRdResponse and CheckWrResponse can match
 					// the IID in the reply.
-					stat.reference = iid;
+					stat.reference = GetNextIid();
+					buf[Start++] = IToA((byte)stat.reference);
 				}
 				else
 				{
@@ -802,8 +806,8 @@ namespace Aldario.Com {
 				if (service >= 0)
 				{
 					buf[Start++] = (byte)(service + 'G');
-					buf[Start++] = IToA(GetNextIid());
-					stat.reference = iid;
+					stat.reference = GetNextIid();
+					buf[Start++] = IToA((byte)stat.reference);
 				}
 				else
 				{

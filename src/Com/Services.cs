@@ -64,10 +64,11 @@ namespace Aldario.Com
 
         #region inner structures
         /// <summary>
-        /// Shared scratch value for the request methods, so two threads encoding requests at the
-        /// same time can overwrite each other's frame before StartRequest copies it.
+        /// Scratch value for the request methods, one per thread, so two threads encoding requests
+        /// at the same time keep their own frames.
         /// </summary>
-        ServResult sResult;
+        [ThreadStatic]
+        static ServResult sResult;
         internal struct ServResult
         {
             public bool write;
@@ -168,7 +169,8 @@ namespace Aldario.Com
             }
 
             cho.comCh = foundCh;
-            channelObjects.Add(cho);
+            lock (channelObjects)
+                channelObjects.Add(cho);
             return cho.channelId;
         }
         #endregion
@@ -219,7 +221,8 @@ namespace Aldario.Com
             }
 
             cho.comCh = foundCh;
-            channelObjects.Add(cho);
+            lock (channelObjects)
+                channelObjects.Add(cho);
             return cho.channelId;
         }
         #endregion
@@ -248,9 +251,9 @@ namespace Aldario.Com
                     {
                         if (cho.comCh.PendRsp.channelId == channelId)
                         {
-                            // Clears Busy so the next request from another sharer can start; the
-                            // timer will no longer report this pending entry, because its owner is
-                            // marked as closing.
+                            // Clears Busy so the next request from another sharer can start, here
+                            // below or when it is made; the timer will no longer report this pending
+                            // entry, because its owner is marked as closing.
                             cho.comCh.Busy = false;
                         }
                     }
@@ -270,12 +273,15 @@ namespace Aldario.Com
                                 cho.comCh.Queue.NullEntry(re);
                             }
                         }
+                        if (!cho.comCh.Busy)
+                            StartFromQueue(cho.comCh);
                     }
                     if (cho.comCh.InUseCount <= 0)
                     {
                         cho.comCh.Close();
                     }
-                    channelObjects.Remove(cho);
+                    lock (channelObjects)
+                        channelObjects.Remove(cho);
                     break;
                 }
             }
@@ -585,10 +591,9 @@ namespace Aldario.Com
             rse.resultText = sr.errText;
             // Transaction ids wrap to 1 on overflow, never to 0 or a negative value, so a return
             // value of -1 always means failure.
-            transactionId++;
-            if (transactionId < 0)
-                transactionId = 1;
-            rse.transactionId = transactionId;
+            rse.transactionId = System.Threading.Interlocked.Increment(ref transactionId);
+            if (rse.transactionId < 0)
+                rse.transactionId = transactionId = 1;
             rse.txbuf = sr.buf;
             rse.txlen = sr.bufLen;
             rse.channel = chp;
@@ -693,12 +698,15 @@ namespace Aldario.Com
         private ChannelObject GetChannelObject(int channelId)
         {
             ChannelObject cho;
-            for (int i = 0; i < channelObjects.Count; i++)
+            lock (channelObjects)
             {
-                cho = (ChannelObject)channelObjects[i];
-                if (cho.channelId == channelId)
+                for (int i = 0; i < channelObjects.Count; i++)
                 {
-                    return cho;
+                    cho = (ChannelObject)channelObjects[i];
+                    if (cho.channelId == channelId)
+                    {
+                        return cho;
+                    }
                 }
             }
             return null;
@@ -715,10 +723,14 @@ namespace Aldario.Com
             IAldarioComChannel chp;
             ReqEntry rse;
             ChannelObject cho;
+            object[] chos;
 
-            for (int j = 0; j < channelObjects.Count; j++)
+            // The walk goes over a copy, as callers may open and close channels meanwhile.
+            lock (channelObjects)
+                chos = channelObjects.ToArray();
+            for (int j = 0; j < chos.Length; j++)
             {
-                cho = (ChannelObject)channelObjects[j];
+                cho = (ChannelObject)chos[j];
 
                 if (cho.closing)
                     continue;
@@ -799,6 +811,9 @@ namespace Aldario.Com
 
             lock (cho.comCh)
             {
+                // The timer may have ended this request while the lock was waited for.
+                if (chp.PendRsp != rse)
+                    return sr.bufLen;
                 if (rse.write)
                 {
                     // A negative result means the datagram does not belong to the pending request.

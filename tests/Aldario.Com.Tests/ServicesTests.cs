@@ -24,8 +24,15 @@ namespace Aldario.Com.Tests
 
         readonly BlockingCollection<Result> results = new BlockingCollection<Result>();
 
+        /// <summary>
+        /// Milliseconds the next callback takes, as a slow caller's would.
+        /// </summary>
+        public int Delay;
+
         public void ServiceResponse(ReqEntry rsp, string text, params int[] data)
         {
+            Thread.Sleep(Delay);
+            Delay = 0;
             results.Add(new Result { Entry = rsp, Text = text, Data = data });
         }
 
@@ -130,7 +137,11 @@ namespace Aldario.Com.Tests
             services.ValueReadRequest(b, 1, 1, 0);
             Assert.Equal(0, other.Next().Entry.result);
 
+            // Node 2 does not answer, so a's request is still in flight when a is closed.
+            services.ValueReadRequest(a, 2, 1, 0);
+            services.ValueReadRequest(b, 1, 1, 0);
             services.CloseChannel(a);
+            Assert.Equal(0, other.Next().Entry.result);
             Assert.True(line.IsOpened);
             Assert.Equal(-1, services.ValueReadRequest(a, 1, 1, 0));
             services.ValueReadRequest(b, 1, 1, 0);
@@ -194,7 +205,74 @@ namespace Aldario.Com.Tests
             services.ValueReadRequest(ch, 1, 1, (byte)0, 0);
 
             Assert.Equal(drive.Parameters[1].Value, Ok().Data[0]);
+            IAldarioComChannel line = services.GetComObject(ch);
+            Assert.True(line.Open());
+            services.ValueReadRequest(ch, 1, 1, (byte)0, 0);
+            Assert.Equal(drive.Parameters[1].Value, Ok().Data[0]);
+            int other = services.OpenChannel("127.0.0.255", (ushort)drive.Port, 1000, results);
+            Assert.Same(line, services.GetComObject(other));
+            services.CloseChannel(other);
             services.CloseChannel(ch);
+        }
+
+        [Fact]
+        public void RequestsFromTwoThreadsKeepTheirOwnFrames()
+        {
+            // Each round two threads queue 90 reads at once; a frame or reference that one thread
+            // takes from the other's request ends in a wrong value or a timeout.
+            for (int round = 0; round < 200; round++)
+            {
+                int ch = Open();
+                ThreadStart requests = () =>
+                {
+                    for (short address = 1; address <= 3; address++)
+                        for (int i = 0; i < 15; i++)
+                            services.ValueReadRequest(ch, 1, address, (byte)0, address);
+                };
+                Thread other = new Thread(requests);
+                other.Start();
+                requests();
+                other.Join();
+
+                for (int i = 0; i < 90; i++)
+                {
+                    Results.Result r = Ok();
+                    Assert.Equal(drive.Parameters[r.Entry.tag].Value, r.Data[0]);
+                }
+                services.CloseChannel(ch);
+            }
+        }
+
+        [Fact]
+        public void AReplyThatComesAsItsRequestTimesOutIsReportedOnce()
+        {
+            using (UdpClient peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                ushort port = (ushort)((IPEndPoint)peer.Client.LocalEndPoint).Port;
+                peer.Client.ReceiveTimeout = 5000;
+                int ch = services.OpenChannel("127.0.0.1", port, 200, results);
+                for (short address = 1; address <= 3; address++)
+                    services.ValueReadRequest(ch, 1, address, (byte)0, address);
+
+                // The first result's callback holds the line past the second request's timeout,
+                // and the second reply comes while it does.
+                results.Delay = 500;
+                IPEndPoint from = null;
+                byte[] answer = drive.Answer(peer.Receive(ref from));
+                peer.Send(answer, answer.Length, from);
+                answer = drive.Answer(peer.Receive(ref from));
+                Thread.Sleep(100);
+                peer.Send(answer, answer.Length, from);
+                answer = drive.Answer(peer.Receive(ref from));
+                peer.Send(answer, answer.Length, from);
+
+                Assert.Equal(1, Ok().Entry.tag);
+                Assert.Equal(2, results.Next().Entry.tag);
+                Assert.Equal(3, Ok().Entry.tag);
+                Thread.Sleep(300);
+                Assert.Equal(0, results.Count);
+                services.CloseChannel(ch);
+            }
         }
 
         [Fact]
