@@ -92,7 +92,6 @@ namespace Aldario.Com
         private int transactionId;
         ArrayList channelObjects = new ArrayList();
         Din66019II sDinClass = new Din66019II();
-        Stopwatch sw = new Stopwatch();
         /// <summary>
         /// Handle counter; the first handle returned is 1001 and handles wrap back to 1000 on
         /// overflow, so zero and negative values stay free for "not locked" and errors.
@@ -411,7 +410,7 @@ namespace Aldario.Com
 
         public int ParaNameReadRequest(int channel, int node, short paraAddress, byte language, int tag)
         {
-            sResult = sDinClass.EncodeRdServices(node, 6, new int[] { paraAddress, (int)language});
+            sResult = sDinClass.EncodeRdServices(node, 6, new int[] { paraAddress, language});
             return StartRequest(channel, node, sResult, tag);
         }
 
@@ -423,13 +422,13 @@ namespace Aldario.Com
 
         public int DisplayTextReadRequest(int channel, int node, short index, short subIndex, byte language, int tag)
         {
-            sResult = sDinClass.EncodeRdServices(node, 8, new int[] { index, subIndex, (int)language });
+            sResult = sDinClass.EncodeRdServices(node, 8, new int[] { index, subIndex, language });
             return StartRequest(channel, node, sResult, tag);
         }
 
         public int CvTextReadRequest(int channel, int node, short index, short defIndex, short subIndex, byte language, int tag)
         {
-            sResult = sDinClass.EncodeRdServices(node, 9, new int[] { index, defIndex, subIndex, (int)language });
+            sResult = sDinClass.EncodeRdServices(node, 9, new int[] { index, defIndex, subIndex, language });
             return StartRequest(channel, node, sResult, tag);
         }
 
@@ -441,30 +440,30 @@ namespace Aldario.Com
 
         public int GroupNameReadRequest(int channel, int node, short groupAddress, byte language, int tag)
         {
-            sResult = sDinClass.EncodeRdServices(node, 11, new int[] { groupAddress, (int)language });
+            sResult = sDinClass.EncodeRdServices(node, 11, new int[] { groupAddress, language });
             return StartRequest(channel, node, sResult, tag);
         }
 
         public int PtDefReadRequest(int channel, int node, short index, short defIndex, byte language, int tag)
         {
-            sResult = sDinClass.EncodeRdServices(node, 12, new int[] { index, defIndex, (int)language });
+            sResult = sDinClass.EncodeRdServices(node, 12, new int[] { index, defIndex, language });
             return StartRequest(channel, node, sResult, tag);
         }
 
         public int ProcessData21ReadRequest(int channel, int node, byte mode, short index, int tag)
         {
-            sResult = sDinClass.EncodeRdServices(node, 21, new int[] { (int)mode, index });
+            sResult = sDinClass.EncodeRdServices(node, 21, new int[] { mode, index });
             return StartRequest(channel, node, sResult, tag);
         }
 
         public int TextValueReadRequest(int channel, int node, short index, byte subindex, int tag)
         {
-            sResult = sDinClass.EncodeRdServices(node, 23, new int[] { (int)index, (int)subindex });
+            sResult = sDinClass.EncodeRdServices(node, 23, new int[] { index, subindex });
             return StartRequest(channel, node, sResult, tag);
         }
         public int TextValueWriteRequest(int channel, int node, short index, byte subindex, string text, int tag)
         {
-            sResult = sDinClass.EncodeWrServices(node, 23, text, new int[] { (int)index, (int)subindex });
+            sResult = sDinClass.EncodeWrServices(node, 23, text, new int[] { index, subindex });
             return StartRequest(channel, node, sResult, tag);
         }
 
@@ -613,8 +612,7 @@ namespace Aldario.Com
                     {
                         // While a frame is in flight the entry just waits; it is started once the
                         // pending reply or its timeout finishes.
-                        int i = chp.Queue.Write(rse);
-                        if (i < 0)
+                        if (chp.Queue.Write(rse) < 0)
                         {
                             return -1;
                         }
@@ -637,17 +635,16 @@ namespace Aldario.Com
         /// <summary>
         /// Checks for requests in queue and starts processing a queue entry
         /// </summary>
-        /// <param name="cho">Channel object</param>
-        private void StartFromQueue(IAldarioComChannel cho)
+        /// <param name="chp">Line whose queue is served</param>
+        private void StartFromQueue(IAldarioComChannel chp)
         {
             ReqEntry rse;
-            int cnt;
 
-            cho.Busy = false;
-            cho.PendRsp = null;
+            chp.Busy = false;
+            chp.PendRsp = null;
             while (true)
             {
-                rse = (ReqEntry)cho.Queue.Read();
+                rse = (ReqEntry)chp.Queue.Read();
 
                 if (rse == null)
                 {
@@ -662,20 +659,19 @@ namespace Aldario.Com
                 // The timeout is measured from this point, not from the time the request was
                 // queued.
                 rse.requestSendTick = Stopwatch.GetTimestamp();
-                cho.Busy = true;
-                cho.PendRsp = rse;
-                if (cho.PendRsp.result != 0)
+                chp.Busy = true;
+                chp.PendRsp = rse;
+                if (chp.PendRsp.result != 0)
                 {
                     return;
                 }
 
                 // clear reception queue
-                cho.ClearRx();
-                cnt = cho.SendBytes(rse.txbuf, rse.txlen);
-                if (cnt <= 0)
+                chp.ClearRx();
+                if (chp.SendBytes(rse.txbuf, rse.txlen) <= 0)
                 {
                     // The error is reported by the timer, not here; Busy stays set until then.
-                    cho.PendRsp.result = ResultCode.errSendingFrame;
+                    chp.PendRsp.result = ResultCode.errSendingFrame;
                 }
                 return;
             }
@@ -746,11 +742,7 @@ namespace Aldario.Com
                         // shared line reports each result once.
                         if (rse.channelId != cho.channelId)
                             continue;
-                        long ts = Stopwatch.GetTimestamp();
-                        long rst = rse.requestSendTick;
-                        long to = ts - rst;
-                        long totick = chp.TimeoutTicks;
-                        if (to > totick)
+                        if (Stopwatch.GetTimestamp() - rse.requestSendTick > chp.TimeoutTicks)
                         {
                             if (rse.result == 0)
                             {
@@ -783,15 +775,16 @@ namespace Aldario.Com
         #region Response
         /// <summary>
         /// Called from the receive thread of the line. It checks the reply against the pending
-        /// request, decodes read values, starts the next queued request and reports the result. The
-        /// return value is not used as a byte count.
+        /// request, decodes read values, starts the next queued request and reports the result. It
+        /// returns the count of leading bytes used, all of them when no request waits, or -1 when
+        /// that count is not known.
         /// </summary>
         private int OnResponseReceived(CallbackResult sr)
         {
             int[] data = null;
             ChannelObject cho;
             string text = "";
-            int result, errorCode = -1;
+            int result, usedLength = -1;
             ReqEntry rse;
             IAldarioComChannel chp;
 
@@ -819,26 +812,26 @@ namespace Aldario.Com
                     // A negative result means the datagram does not belong to the pending request.
                     // Receiving is started again with an empty send, and the request stays pending
                     // until a matching reply or a timeout.
-                    result = sDinClass.CheckWrResponse(ref sr.buf, sr.bufLen, rse.service, rse.iid, ref errorCode);
+                    result = sDinClass.CheckWrResponse(ref sr.buf, sr.bufLen, rse.service, rse.iid, ref usedLength);
                     if (result < 0)
                     {
                         cho.comCh.SendBytes(new byte[0], 0);
-                        return errorCode;
+                        return usedLength;
                     }
                 }
                 else
                 {
-                    result = sDinClass.CheckRdResponse(ref sr.buf, sr.bufLen, rse.service, rse.iid, ref errorCode);
+                    result = sDinClass.CheckRdResponse(ref sr.buf, sr.bufLen, rse.service, rse.iid, ref usedLength);
                     if (result < 0)
                     {
                         cho.comCh.SendBytes(new byte[0], 0);
-                        return errorCode;
+                        return usedLength;
                     }
                     // Values are decoded only for a successful read; a drive error code is
                     // reported without data.
                     if (result == 0)
                     {
-                        data = sDinClass.DecodeRdValues(sr.buf, sr.bufLen, rse.service, ref text, ref result, ref errorCode);
+                        data = sDinClass.DecodeRdValues(sr.buf, sr.bufLen, rse.service, ref text, ref result, ref usedLength);
                     }
                 }
                 rse.result = result;
@@ -852,7 +845,7 @@ namespace Aldario.Com
                 }
                 cho.callback.ServiceResponse(rse, text, data);
             }
-            return errorCode;
+            return usedLength;
         }
         #endregion
     }
