@@ -284,18 +284,18 @@ namespace Aldario.Com {
 		// Rueckmeldung auf Rd-Anfrage pruefen
 		internal int CheckRdResponse(ref byte[] buf, int len, int service, int iid, ref int usedLength)
 		{
-			// Return values: a negative Services code or -101 when more bytes are needed, ERR_NONE
+			// Return values: a negative Services code or errInvalidResponse when more bytes are needed, ERR_NONE
 			// on a match, or the error nibble from a short error reply. usedLength is set only for
 			// the short replies and for the STX error reply.
 			if (len < 1)
-				return (-101);
+				return (Services.ResultCode.errInvalidResponse);
 			// A reply that does not start with STX is a short one: nibble+EOT (request error,
 			// service -1), IID+ACK (write reply), or IID+code+EOT. For service 48 and up,
 			// IID+code+NAK is also accepted.
 			if (buf[0] != STX)
 			{
 				if (len < 2)
-					return (-101);
+					return (Services.ResultCode.errInvalidResponse);
 				if (buf[1] == EOT)
 				{
 					if (service != -1)
@@ -312,7 +312,7 @@ namespace Aldario.Com {
 					return (Services.ERR_NONE);
 				}
 				if (len < 3)
-					return (-101);
+					return (Services.ResultCode.errInvalidResponse);
 				if (buf[2] == EOT || (service >= 48 && buf[2] == NAK))
 				{
 					if (service == -1)
@@ -362,7 +362,7 @@ namespace Aldario.Com {
 				if (service != -1)
 					return (Services.ERR_SERVICE_CONFLICT);
 				if (len < 1)
-					return (-101);
+					return (Services.ResultCode.errInvalidResponse);
 				if (iid > -1)
 					return (Services.ERR_REFERENCE_CONFLICT);
 				usedLength = 1;
@@ -372,15 +372,15 @@ namespace Aldario.Com {
 			{
 				// Replies are nibble+NAK (generic error, service -1), IID+ACK (success), or
 				// IID+code+NAK (error tied to an IID). A reply still too short for these asks for
-				// more bytes (-101); anything else counts as a checksum error.
+				// more bytes (errInvalidResponse); anything else counts as a checksum error.
 				if (len <= 1)
-					return (-101);
+					return (Services.ResultCode.errInvalidResponse);
 				if (buf[1] == NAK)
 				{
 					if (service != -1)
 						return (Services.ERR_SERVICE_CONFLICT);
 					if (len < 2)
-						return (-101);
+						return (Services.ResultCode.errInvalidResponse);
 					if (iid > -1)
 						return (Services.ERR_REFERENCE_CONFLICT);
 					// Generischer Fehler
@@ -392,7 +392,7 @@ namespace Aldario.Com {
 					if (service == -1)
 						return (Services.ERR_SERVICE_CONFLICT);
 					if (len < 2)
-						return (-101);
+						return (Services.ResultCode.errInvalidResponse);
 					if (iid != AtoNib(buf[0]))
 						return (Services.ERR_REFERENCE_CONFLICT);
 					// Letzter(?) Antwortteil ohne Fehler
@@ -402,13 +402,13 @@ namespace Aldario.Com {
 				else
 				{
 					if (len < 3)
-						return (-101);
+						return (Services.ResultCode.errInvalidResponse);
 					if (buf[2] == NAK)
 					{
 						if (service == -1)
 							return (Services.ERR_SERVICE_CONFLICT);
 						if (len < 3)
-							return (-101);
+							return (Services.ResultCode.errInvalidResponse);
 						if (iid != AtoNib(buf[0]))
 							return (Services.ERR_REFERENCE_CONFLICT);
 						// IID-spezifischer Fehler
@@ -430,8 +430,8 @@ namespace Aldario.Com {
 		{
 			// Fields start at offset 3, after STX, the service letter and the IID; usedLength
 			// covers them plus the terminator and BCC. For example, service 0 gives 3+8+2=13. No
-			// length check is made, and any exception, such as a short buffer, gives result -105.
-			int[] tmpleft;
+			// length check is made, and any exception, such as a short buffer, gives result errInvalidServiceDec.
+			int[] values;
 
 
 			try
@@ -442,44 +442,44 @@ namespace Aldario.Com {
 				// offset 5.
 				if (service == -1)
 				{
-					tmpleft = new int[1];
-					tmpleft[0] = (int)AtoInt16(buf, 5);
+					values = new int[1];
+					values[0] = AtoInt16(buf, 5);
 					usedLength = 11;
-					return (tmpleft);
+					return (values);
 				}
 				if (service == 0 ||
 						service == 1 ||
 						service == 3 ||
 						service == 14)
 				{
-					tmpleft = new int[1];
-					tmpleft[0] = AtoInt32(buf, 3);
+					values = new int[1];
+					values[0] = AtoInt32(buf, 3);
 					usedLength = 13;
-					return (tmpleft);
+					return (values);
 				}
 				if (service == 2 ||
 						service == 4 ||
 						service == 16 ||
 						service == 19)
 				{
-					tmpleft = new int[2];
-					tmpleft[0] = AtoInt32(buf, 3);
-					tmpleft[1] = AtoInt32(buf, 11);
+					values = new int[2];
+					values[0] = AtoInt32(buf, 3);
+					values[1] = AtoInt32(buf, 11);
 					usedLength = 21;
-					return (tmpleft);
+					return (values);
 				}
 				if (service == 5 ||
 						service == 7 ||
 						service == 17 ||
 						service == 20)
 				{
-					tmpleft = new int[4];
-					tmpleft[0] = (int)AtoInt16(buf, 3);
-					tmpleft[1] = (int)AtoInt16(buf, 7);
-					tmpleft[2] = (int)AtoInt16(buf, 11);
-					tmpleft[3] = (int)AtoInt16(buf, 15);
+					values = new int[4];
+					values[0] = AtoInt16(buf, 3);
+					values[1] = AtoInt16(buf, 7);
+					values[2] = AtoInt16(buf, 11);
+					values[3] = AtoInt16(buf, 15);
 					usedLength = 21;
-					return (tmpleft);
+					return (values);
 				}
 				// For these services the counted text goes into text and the method returns null.
 				// The length byte sits at offset 3, and usedLength is 7 plus that length.
@@ -487,35 +487,35 @@ namespace Aldario.Com {
 						service == 11 ||
 						service == 23)
 				{
-					tmpleft = new int[1];
-					tmpleft[0] = (int)AtoByte(buf, 3);
+					values = new int[1];
+					values[0] = AtoByte(buf, 3);
 					text = "";
 					int stri = 5;
-					for (var i = tmpleft[0]; i > 0; i--)
+					for (var i = values[0]; i > 0; i--)
 					{
 						text += ((char)buf[stri]).ToString();
 						stri++;
 					}
-					usedLength = 7 + tmpleft[0];
+					usedLength = 7 + values[0];
 					return (null);
 				}
 				if (service == 8)
 				{
-					tmpleft = new int[2];
-					tmpleft[0] = AtoInt32(buf, 3);
-					tmpleft[1] = AtoByte(buf, 11);
+					values = new int[2];
+					values[0] = AtoInt32(buf, 3);
+					values[1] = AtoByte(buf, 11);
 					text = "";
 					for (var i = 13; i < 18; i++)
 						text += ((char)buf[i]).ToString();
 					usedLength = 20;
-					return (tmpleft);
+					return (values);
 				}
 				if (service == 9 ||
 						service == 12)
 				{
-					tmpleft = new int[2];
-					tmpleft[0] = AtoInt32(buf, 3);
-					tmpleft[1] = AtoByte(buf, 11);
+					values = new int[2];
+					values[0] = AtoInt32(buf, 3);
+					values[1] = AtoByte(buf, 11);
 					var slen = AtoByte(buf, 13);
 					text = "";
 					var stri = 15;
@@ -525,42 +525,42 @@ namespace Aldario.Com {
 						stri++;
 					}
 					usedLength = 17 + slen;
-					return (tmpleft);
+					return (values);
 				}
 				if (service == 10)
 				{
-					tmpleft = new int[4];
-					tmpleft[0] = AtoByte(buf, 3);
-					tmpleft[1] = AtoInt16(buf, 8);
-					tmpleft[2] = AtoByte(buf, 12);
-					tmpleft[3] = AtoByte(buf, 14);
+					values = new int[4];
+					values[0] = AtoByte(buf, 3);
+					values[1] = AtoInt16(buf, 8);
+					values[2] = AtoByte(buf, 12);
+					values[3] = AtoByte(buf, 14);
 					text = "";
 					for (var i = 5; i < 8; i++)
 						text += ((char)buf[i]).ToString();
 					usedLength = 18;
-					return (tmpleft);
+					return (values);
 				}
 				if (service == 18)
 				{
-					tmpleft = new int[5];
-					tmpleft[0] = (int)AtoInt16(buf, 3);
-					tmpleft[1] = AtoInt32(buf, 7);
-					tmpleft[2] = AtoInt32(buf, 15);
-					tmpleft[3] = (int)AtoInt16(buf, 23);
-					tmpleft[4] = (int)AtoInt16(buf, 27);
+					values = new int[5];
+					values[0] = AtoInt16(buf, 3);
+					values[1] = AtoInt32(buf, 7);
+					values[2] = AtoInt32(buf, 15);
+					values[3] = AtoInt16(buf, 23);
+					values[4] = AtoInt16(buf, 27);
 					usedLength = 33;
-					return (tmpleft);
+					return (values);
 				}
 				if (service == 21)
 				{
-					tmpleft = new int[5];
-					tmpleft[0] = (int)AtoInt16(buf, 3);
-					tmpleft[1] = (int)AtoInt32(buf, 7);
-					tmpleft[2] = (int)AtoInt32(buf, 15);
-					tmpleft[3] = (int)AtoInt32(buf, 23);
-					tmpleft[4] = (int)AtoInt32(buf, 31);
+					values = new int[5];
+					values[0] = AtoInt16(buf, 3);
+					values[1] = AtoInt32(buf, 7);
+					values[2] = AtoInt32(buf, 15);
+					values[3] = AtoInt32(buf, 23);
+					values[4] = AtoInt32(buf, 31);
 					usedLength = 41;
-					return (tmpleft);
+					return (values);
 				}
 				if (service == 32 ||
 					service == 33)
@@ -576,44 +576,44 @@ namespace Aldario.Com {
 				if (service == 48 ||
 						service == 51)
 				{
-					tmpleft = new int[2];
-					tmpleft[0] = AtoInt32(buf, 3);
-					tmpleft[1] = AtoInt32(buf, 11);
-					result = (int)AtoNib(buf[19]);
+					values = new int[2];
+					values[0] = AtoInt32(buf, 3);
+					values[1] = AtoInt32(buf, 11);
+					result = AtoNib(buf[19]);
 					usedLength = 22;
-					return (tmpleft);
+					return (values);
 				}
 				if (service == 49 ||
 						service == 52)
 				{
-					tmpleft = new int[4];
-					tmpleft[0] = (int)AtoInt16(buf, 3);
-					tmpleft[1] = (int)AtoInt16(buf, 7);
-					tmpleft[2] = (int)AtoInt16(buf, 11);
-					tmpleft[3] = (int)AtoInt16(buf, 15);
-					result = (int)AtoNib(buf[19]);
+					values = new int[4];
+					values[0] = AtoInt16(buf, 3);
+					values[1] = AtoInt16(buf, 7);
+					values[2] = AtoInt16(buf, 11);
+					values[3] = AtoInt16(buf, 15);
+					result = AtoNib(buf[19]);
 					usedLength = 22;
-					return (tmpleft);
+					return (values);
 				}
 				if (service == 50 ||
 						service == 53)
 				{
-					tmpleft = new int[4];
-					tmpleft[0] = AtoInt32(buf, 3);
-					tmpleft[1] = (int)AtoInt16(buf, 11);
-					tmpleft[2] = (int)AtoInt16(buf, 15);
-					tmpleft[3] = AtoInt32(buf, 19);
-					result = (int)AtoNib(buf[27]);
+					values = new int[4];
+					values[0] = AtoInt32(buf, 3);
+					values[1] = AtoInt16(buf, 11);
+					values[2] = AtoInt16(buf, 15);
+					values[3] = AtoInt32(buf, 19);
+					result = AtoNib(buf[27]);
 					usedLength = 30;
-					return (tmpleft);
+					return (values);
 				}
-				// An unknown service also returns null with result -105.
-				result = -105;
+				// An unknown service also returns null with result errInvalidServiceDec.
+				result = Services.ResultCode.errInvalidServiceDec;
 				return (null);
 			}
 			catch (Exception)
 			{
-				result = -105;
+				result = Services.ResultCode.errInvalidServiceDec;
 				return (null);
 			}
 		}
@@ -722,7 +722,7 @@ namespace Aldario.Com {
 					{
 						byte tbyte = (byte)text[i];
 						if (tbyte < 32 || tbyte > 127)
-							tbyte = (byte)127;
+							tbyte = 127;
 						buf[Start++] = tbyte;
 					}
 				}
@@ -812,7 +812,7 @@ namespace Aldario.Com {
 				else
 				{
 					// IID wird bei Error-Response verwendet. Fuer RD portnumber*-1 verwenden.
-					stat.reference = (int)servPara[0] * -1;
+					stat.reference = servPara[0] * -1;
 				}
 
 				// Daten
