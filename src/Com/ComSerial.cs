@@ -118,7 +118,7 @@ namespace Aldario.Com
 		bool ClearRxBuffer;
 
 		/// <summary>
-		/// The default format 23 is 0x17: the high nibble 1 gives no parity, and the low nibble
+		/// The default format 23 is 0x17: the high nibble 1 gives even parity, and the low nibble
 		/// gives 7 data bits.
 		/// </summary>
 		public ComSerial(int tOut) : this(tOut, DEFAULTRXBUFLEN, 23) { }

@@ -4,7 +4,8 @@ using System.Linq;
 namespace Aldario.Com
 {
     /// <summary>
-    /// Receives raw frames from a line; the int returned is ignored by the lines shown.
+    /// Receives raw frames from a line and returns how many leading bytes it used; ComSerial drops
+    /// those from its buffer, ComUDP ignores the value.
     /// </summary>
     public delegate int CallbackHandler(Services.CallbackResult cr);
     public interface IAldarioComChannel

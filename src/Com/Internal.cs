@@ -23,7 +23,7 @@ namespace Aldario.Com
 
 		internal Int32 iid;
 		/// <summary>
-		/// Stopwatch ticks, compared against ComSerial.TimeoutTicks.
+		/// Stopwatch ticks, compared against the line's TimeoutTicks.
 		/// </summary>
 		internal Int64 requestSendTick;
 		internal IAldarioComChannel channel;
