@@ -284,9 +284,9 @@ namespace Aldario.Com {
 		// Rueckmeldung auf Rd-Anfrage pruefen
 		internal int CheckRdResponse(ref byte[] buf, int len, int service, int iid, ref int usedLength)
 		{
-			// Return values: a negative Services code or errInvalidResponse when more bytes are needed, ERR_NONE
-			// on a match, or the error nibble from a short error reply. usedLength is set only for
-			// the short replies and for the STX error reply.
+			// Return values: a negative Services code or errInvalidResponse when more bytes are
+			// needed, ERR_NONE on a match, or the error nibble from a short error reply. usedLength
+			// is set only for the short replies and for the STX error reply.
 			if (len < 1)
 				return (Services.ResultCode.errInvalidResponse);
 			// A reply that does not start with STX is a short one: nibble+EOT (request error,
@@ -430,7 +430,8 @@ namespace Aldario.Com {
 		{
 			// Fields start at offset 3, after STX, the service letter and the IID; usedLength
 			// covers them plus the terminator and BCC. For example, service 0 gives 3+8+2=13. No
-			// length check is made, and any exception, such as a short buffer, gives result errInvalidServiceDec.
+			// length check is made, and any exception, such as a short buffer, gives result
+			// errInvalidServiceDec.
 			int[] values;
 
 
